@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media.Animation;
 using System.Net;
 using System.ComponentModel;
 using System.Threading;
@@ -113,7 +114,7 @@ namespace PrineBex
         {
             if (!closeCompleted)
             {
-                FormFadeOut.Begin();
+                ((Storyboard)FindResource("FormFadeOut")).Begin(this);
                 e.Cancel = true;
             }
         }
