@@ -53,7 +53,8 @@ namespace PrineBex
         private bool isupdatingfromold = false;
         private void Window_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            DragMove();
+            if (e.LeftButton == MouseButtonState.Pressed)
+                DragMove();
         }
         private void ProgressBar_Loaded(object sender, RoutedEventArgs e)
         {
@@ -96,6 +97,11 @@ namespace PrineBex
         {
             this.Dispatcher.Invoke(() =>
             {
+                if (e.Error != null || e.Cancelled)
+                {
+                    MessageBox.Show("Taltavio could not be downloaded, please try again!");
+                    Environment.Exit(1);
+                }
                 title.Content = "Taltavio Downloaded!";
                 if (isupdatingfromold)
                 {
