@@ -63,8 +63,8 @@ namespace PrineBex
                 Thread thread = new Thread(new ThreadStart(() =>
                 {
                     WebClient w = new WebClient();
-                    w.DownloadProgressChanged += bruh_DownloadProgressChanged;
-                    w.DownloadFileCompleted += bruh_DownloadFileCompleted;
+                    w.DownloadProgressChanged += WebClient_DownloadProgressChanged;
+                    w.DownloadFileCompleted += WebClient_DownloadFileCompleted;
                     w.DownloadFileAsync(new Uri("https://downloads.example/Taltavio.exe"), "Taltavio.exe");
                 }));
                 thread.Start();
@@ -75,14 +75,14 @@ namespace PrineBex
                 Thread thread = new Thread(new ThreadStart(() =>
                 {
                     WebClient w = new WebClient();
-                    w.DownloadProgressChanged += bruh_DownloadProgressChanged;
-                    w.DownloadFileCompleted += bruh_DownloadFileCompleted;
+                    w.DownloadProgressChanged += WebClient_DownloadProgressChanged;
+                    w.DownloadFileCompleted += WebClient_DownloadFileCompleted;
                     w.DownloadFileAsync(new Uri("https://downloads.example/Taltavio.exe"), "Taltavio\\Taltavio.exe");
                 }));
                 thread.Start();
             }
         }
-        private void bruh_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        private void WebClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             this.Dispatcher.Invoke(() =>
             {
@@ -93,7 +93,7 @@ namespace PrineBex
                 bar.Value = int.Parse(Math.Truncate(partpart).ToString());
             });
         }
-        private void bruh_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+        private void WebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             this.Dispatcher.Invoke(() =>
             {
