@@ -86,11 +86,11 @@ namespace PrineBex
         {
             this.Dispatcher.Invoke(() =>
             {
-                double part = double.Parse(e.BytesReceived.ToString());
-                double all = double.Parse(e.TotalBytesToReceive.ToString());
-                double partpart = (part / all) * 100;
+                double part = e.BytesReceived;
+                double all = e.TotalBytesToReceive;
+                double percent = (part / all) * 100;
                 prog.Content = "Downloaded " + e.BytesReceived.ToString() + " of " + e.TotalBytesToReceive.ToString();
-                bar.Value = int.Parse(Math.Truncate(partpart).ToString());
+                bar.Value = Math.Truncate(percent);
             });
         }
         private void WebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
